@@ -127,7 +127,7 @@ namespace goNETMail
                     "                 [Text] | [FILENAME]\n" +
                     "                 [Server]\n" +
                     "                 [Port No]\n" +
-                    "                 SSL | SSL-CERT | TLS | TLS_CERT | NOSSL \n" +
+                    "                 SSL | SSL-CERT | TLS | TLS-CERT | NOSSL \n" +
                     "                 [User] | DEFAULT | NONE\n" +
                     "                 [Password] | DEFAULT | NONE\n" +
                     "                 [Error File] | NONE\n" +
