@@ -48,14 +48,14 @@ namespace goNETMail
                 if (args[9].ToLower() != "none")
                 {
 
-                    sErrorFile = args[9].ToString();
-
                     //Erase error file content
-                    if (sErrorFile.Length > 0)
+                    if (args[9].Length > 0)
                     {
-                        StreamWriter swErrorFile = new StreamWriter(sErrorFile, false);
+                        StreamWriter swErrorFile = new StreamWriter(args[9], false);
                         swErrorFile.Close();
                     }
+
+                    sErrorFile = args[9].ToString();
 
                 }
 
@@ -71,7 +71,7 @@ namespace goNETMail
                     string sSubject = "";
                     while (true)
                     {
-                        sFileLine = sFile.ReadLine();
+                        sFileLine = sFile.ReadLine() ?? "";
                         sFileLine = sFileLine.Trim();
                         if (sFileLine.Length >= 7 && sFileLine.Substring(0, 7).ToUpper() == "ATTACH:")
                         {

@@ -148,10 +148,12 @@ public sealed class GoNETMailTests : IDisposable
         Assert.Contains(warning, File.ReadAllText(_errorFile));
     }
 
-    [Fact]
-    public void FileWithEmptySubjectAndTextGetsDefaults()
+    [Theory]
+    [InlineData("\n")]
+    [InlineData("")]
+    public void FileWithEmptySubjectAndTextGetsDefaults(string content)
     {
-        Assert.Equal(0, Send("FILE", WriteFile("message.txt", "\n")).ExitCode);
+        Assert.Equal(0, Send("FILE", WriteFile("message.txt", content)).ExitCode);
         var message = Assert.Single(_received).Message;
         Assert.Equal("Sentry-go Generated Title", message.Subject);
         Assert.Equal("Sentry-go Generated Message", message.TextBody.Trim());
@@ -191,6 +193,8 @@ public sealed class GoNETMailTests : IDisposable
 
         Assert.Equal(98, Send("FILE", Path.Combine(_dir, "missing.txt")).ExitCode);
         Assert.Contains("missing.txt", File.ReadAllText(_errorFile));
+
+        Assert.Equal(98, Run("ops@example.org", "dev@example.org", "Subject", "Text", "127.0.0.1", _port.ToString(), "NOSSL", "NONE", "NONE", Path.Combine(_dir, "missing", "errors.txt")).ExitCode);
     }
 
     [Fact]
