@@ -55,7 +55,7 @@ namespace goNETMail
                         swErrorFile.Close();
                     }
 
-                    sErrorFile = args[9].ToString();
+                    sErrorFile = args[9];
 
                 }
 
@@ -66,7 +66,7 @@ namespace goNETMail
 
                 if (args[2].ToLower() == "file")
                 {
-                    StreamReader sFile = File.OpenText(args[3].ToString());  // FileNotFoundException if file does not exist
+                    StreamReader sFile = File.OpenText(args[3]);  // FileNotFoundException if file does not exist
                     string sFileLine = "";
                     string sSubject = "";
                     while (true)
@@ -150,16 +150,16 @@ namespace goNETMail
             {
                 try
                 {
-                    System.Net.Mail.Attachment a1 = new System.Net.Mail.Attachment(sAttachments[i].ToString());
+                    System.Net.Mail.Attachment a1 = new System.Net.Mail.Attachment(sAttachments[i]);
                     os_msg.Attachments.Add(a1);
                 }
                 catch (Exception err)
                 {
-                    Console.WriteLine("Warning: Cannot attach file " + sAttachments[i].ToString() + ". The file will be ignored. Error: " + err.Message);
+                    Console.WriteLine("Warning: Cannot attach file " + sAttachments[i] + ". The file will be ignored. Error: " + err.Message);
                     if (sErrorFile.Length > 0)
                     {
                         StreamWriter swErrorFile = new StreamWriter(sErrorFile, true);
-                        swErrorFile.WriteLine("Warning: Cannot attach file " + sAttachments[i].ToString() + ". The file will be ignored. Error: " + err.Message);
+                        swErrorFile.WriteLine("Warning: Cannot attach file " + sAttachments[i] + ". The file will be ignored. Error: " + err.Message);
                         swErrorFile.Close();
                     }
                 }
@@ -242,9 +242,9 @@ namespace goNETMail
             catch (Exception err)
             {
                 string sError = "";
-                sError = err.Message.ToString();
+                sError = err.Message;
                 if (err.InnerException != null)
-                    sError = sError + " " + err.InnerException.Message.ToString();
+                    sError = sError + " " + err.InnerException.Message;
 
                 if (sErrorFile.Length > 0)
                 {
