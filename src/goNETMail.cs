@@ -61,8 +61,7 @@ namespace goNETMail
 
                 os_msg = new MailMessage();
                 os_msg.To.Add(args[1]);
-                MailAddress oFrom = new MailAddress(args[0]);
-                os_msg.From = oFrom;
+                os_msg.From = new MailAddress(args[0]);
 
                 if (args[2].ToLower() == "file")
                 {
@@ -100,8 +99,7 @@ namespace goNETMail
                         }
                     }
 
-                    string sText = "";
-                    sText = sFile.ReadToEnd();
+                    string sText = sFile.ReadToEnd();
                     sText = sText.Trim();
                     if (sText.Length == 0)                              // default text
                         sText = "Sentry-go Generated Message";
@@ -150,8 +148,7 @@ namespace goNETMail
             {
                 try
                 {
-                    System.Net.Mail.Attachment a1 = new System.Net.Mail.Attachment(sAttachments[i]);
-                    os_msg.Attachments.Add(a1);
+                    os_msg.Attachments.Add(new Attachment(sAttachments[i]));
                 }
                 catch (Exception err)
                 {
@@ -227,9 +224,8 @@ namespace goNETMail
                     os_smtp.UseDefaultCredentials = false;
                 else
                 {
-                    NetworkCredential nc = new NetworkCredential(args[7], args[8]);
                     os_smtp.UseDefaultCredentials = false;
-                    os_smtp.Credentials = nc;
+                    os_smtp.Credentials = new NetworkCredential(args[7], args[8]);
                 }
 
 
@@ -241,8 +237,7 @@ namespace goNETMail
             } //try
             catch (Exception err)
             {
-                string sError = "";
-                sError = err.Message;
+                string sError = err.Message;
                 if (err.InnerException != null)
                     sError = sError + " " + err.InnerException.Message;
 
