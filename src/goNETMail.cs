@@ -172,7 +172,7 @@ namespace goNETMail
                     os_smtp.EnableSsl = true;                                         // SSL may not be supported by host
                     ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(
                         delegate (
-                            object s1,
+                            object sender,
                             System.Security.Cryptography.X509Certificates.X509Certificate certificate,
                             System.Security.Cryptography.X509Certificates.X509Chain chain,
                             System.Net.Security.SslPolicyErrors sslPolicyErrors
@@ -190,7 +190,7 @@ namespace goNETMail
                     os_smtp.EnableSsl = true;                                         // SSL may not be supported by host
                     ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(
                         delegate (
-                            object s1,
+                            object sender,
                             System.Security.Cryptography.X509Certificates.X509Certificate certificate,
                             System.Security.Cryptography.X509Certificates.X509Chain chain,
                             System.Net.Security.SslPolicyErrors sslPolicyErrors
@@ -208,7 +208,7 @@ namespace goNETMail
                     os_smtp.EnableSsl = false;
                     ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(
                         delegate (
-                            object s1,
+                            object sender,
                             System.Security.Cryptography.X509Certificates.X509Certificate certificate,
                             System.Security.Cryptography.X509Certificates.X509Chain chain,
                             System.Net.Security.SslPolicyErrors sslPolicyErrors
